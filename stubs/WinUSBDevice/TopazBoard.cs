@@ -82,9 +82,11 @@ namespace WinUSBDevice
       if (c[0] == 0x02 && c[1] == 0x02)         // WR_MEM: format in byte 6, data in bytes 11-14
       {
         uint data = BigEndian(c, 11);
+        Reply(COMMAND_ACK);
+        if (c[6] != 8 && c[6] != 16 && c[6] != 32)
+          return;                               // a width the board can't write: no write ack
         for (int i = 0; i < c[6] / 8; i++)
           memory[address + (uint)i] = (byte)(data >> (8 * i));
-        Reply(COMMAND_ACK);
         Reply(WRITE_ACK);
       }
       else if (c[0] == 0x04 && c[1] == 0x04)    // WR_FILE: byte count in bytes 7-10, type in 15
