@@ -305,7 +305,8 @@ namespace Topaz_Flasher
             COMMAND_ACK == BitConverter.ToUInt32(buffer, 0))
         {
           buffer = usbTopaz.ReadBlocking(4);
-          ret = (WRITE_ACK == BitConverter.ToUInt32(buffer, 0));
+          ret = (4 == buffer.Length &&
+                 WRITE_ACK == BitConverter.ToUInt32(buffer, 0));
         }
       }
       return ret;

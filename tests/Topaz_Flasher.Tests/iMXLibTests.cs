@@ -19,6 +19,7 @@ namespace Topaz_Flasher.Tests
                 imx.Progress += percentage => progress.Add(percentage);
 
                 Assert.True(imx.WriteMemory(0x53F80000, 0x12345678, 32));
+                Assert.False(imx.WriteMemory(0x53F80000, 0x12345678, 64));    // no write ack follows
                 Assert.True(imx.GetRKLVersion(out string model, out int mxType));
                 Assert.Equal((null, -1), (model, mxType));
                 Assert.False(imx.Jump2Rak());    // nothing to start yet
