@@ -749,7 +749,7 @@ namespace Topaz_Flasher
     /// </summary>
     UInt16 MakeChecksum(byte[] data)
     {
-      UInt16 ret = (UInt16)0;
+      UInt16 ret = 0;
       for (int i = 0; i < data.Length; i++)
         ret += data[i];
       return ret;
