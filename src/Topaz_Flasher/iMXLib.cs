@@ -820,7 +820,7 @@ namespace Topaz_Flasher
       /// </summary>
       public Response UnpackResponse(Byte[] data)
       {
-        if (null == data || data.Length < 8)
+        if (null == data || data.Length < RAM_KERNEL_ACK_SIZE)
           return null;
 
         ACK = (UInt16)((data[0] << 8) |
